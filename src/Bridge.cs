@@ -33,6 +33,7 @@ namespace Nit.OpenConnector3
         object syncBridgeActive = (object)(new Object());
         object syncListenerActive = (object)(new Object());
         object syncParse = (object)(new Object());
+        static object syncMessageBox = (object)(new Object());
 
         CloseServerEventHandler closeServer;
         int webServerPort = 0;
@@ -292,7 +293,6 @@ namespace Nit.OpenConnector3
             ListenerIsActive = true;
             try
             {
-                sckListner.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 sckListner.Bind(ep);
                 sckListner.Listen(1);
                 while (listenerIsActive)
@@ -314,7 +314,11 @@ namespace Nit.OpenConnector3
             }
             catch (SocketException ex) // In una sessione di dialer successiva alla prima..
             {
-                MessageBox.Show(string.Format("Impossibile creare un'istanza del server {0}: socket già in uso. ({1})", channelName, ex.Message), "OpenConnector3");
+                // Sotto Mono due MessageBox aperti insieme da thread diversi fanno cadere il programma: uno alla volta.
+                lock (syncMessageBox)
+                {
+                    MessageBox.Show(string.Format("Impossibile creare un'istanza del server {0}: socket già in uso. ({1})", channelName, ex.Message), "OpenConnector3");
+                }
             }
             finally
             {
