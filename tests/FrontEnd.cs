@@ -80,9 +80,15 @@ namespace Nit.OpenConnector3.Tests
                 "<root><param name='webServerPort'>{0}</param><param name='commandPort'>{1}</param><param name='monitorPort'>{2}</param>"
                 + "<param name='serverPortPollFrequency'>30</param><param name='serverPortSleepTimeOnIdle'>1</param></root>",
                 webServerPort, this.CommandPort, this.MonitorPort));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", typeof(Bridge).Assembly.Location, this.SettingsPath));
+            this.Process = StartMono(typeof(Bridge).Assembly.Location, string.Format("\"{0}\"", this.SettingsPath));
+        }
+
+        public static Process StartMono(string exe, string arguments)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, arguments));
             psi.UseShellExecute = false;
-            this.Process = Process.Start(psi);
+            psi.RedirectStandardOutput = true;
+            return Process.Start(psi);
         }
 
         /// <summary>
@@ -113,6 +119,26 @@ namespace Nit.OpenConnector3.Tests
             {
                 this.Process.Kill();
             }
+        }
+    }
+
+    /// <summary>
+    /// Lo stand-in del gateway (stubs/Gateway) su una porta libera, con la password 12345.
+    /// </summary>
+    class RunningGateway : IDisposable
+    {
+        public readonly int Port = FrontEnd.FreePort();
+        Process process;
+
+        public RunningGateway()
+        {
+            this.process = RunningProgram.StartMono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Gateway.exe"), this.Port + " 12345");
+            this.process.StandardOutput.ReadLine();     // "Gateway in ascolto su ..."
+        }
+
+        public void Dispose()
+        {
+            this.process.Kill();
         }
     }
 }
