@@ -369,7 +369,7 @@ namespace Nit.OpenConnector3
                     string request;
                     lock (syncParse)
                     {
-                        request = Encoding.UTF8.GetString(ba, 0, bytesRead).Replace("\0", string.Empty).Trim();
+                        request = Encoding.UTF8.GetString(ba, 0, bytesRead).Replace("\0", string.Empty);
                         if (!string.IsNullOrEmpty(request) && this.parse(request) == "QUIT")
                         {
                             this.Close();
@@ -881,6 +881,7 @@ namespace Nit.OpenConnector3
                             n0.SelectSingleNode("ID_ITEM").InnerText);
                         emitItemNodeTXT(tw, n0, "\t\t");
                     }
+                    tw.Close();     // il file è completo prima della risposta
                     writeResponseString(string.Format(
                         "<root op='EXPORTTXT' sk='{0}' status='OK'></root>", channelName));
                 }
@@ -1068,6 +1069,7 @@ namespace Nit.OpenConnector3
                             strAutomationPrjName, strAutomationDate,
                             strAutomazione, strTmp));
                     }
+                    tw.Close();     // il file è completo prima della risposta
                     writeResponseString(string.Format(
                         "<root op='EXPORTCSV' sk='{0}' status='OK'></root>", channelName));
                 }

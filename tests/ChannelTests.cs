@@ -50,9 +50,9 @@ namespace Nit.OpenConnector3.Tests
         {
             using (FrontEnd command = this.program.Connect(this.program.CommandPort))
             {
-                command.Write("<root op='WEL");
+                command.Write("<root ");
                 Thread.Sleep(500);
-                Assert.Equal("<root op='WELCOME' sk='COMMAND' status='OK' />", command.Send("COME'/>"));
+                Assert.Equal("<root op='WELCOME' sk='COMMAND' status='OK' />", command.Send("op='WELCOME'/>"));
             }
         }
 

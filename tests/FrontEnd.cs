@@ -80,7 +80,7 @@ namespace Nit.OpenConnector3.Tests
                 "<root><param name='webServerPort'>{0}</param><param name='commandPort'>{1}</param><param name='monitorPort'>{2}</param>"
                 + "<param name='serverPortPollFrequency'>30</param><param name='serverPortSleepTimeOnIdle'>1</param></root>",
                 webServerPort, this.CommandPort, this.MonitorPort));
-            this.Process = StartMono(typeof(Bridge).Assembly.Location, string.Format("\"{0}\"", this.SettingsPath));
+            this.Process = StartMono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenConnector3.exe"), string.Format("\"{0}\"", this.SettingsPath));
         }
 
         public static Process StartMono(string exe, string arguments)

@@ -38,8 +38,10 @@ namespace Nit.OpenConnector3.Tests
                 second.IsBackground = true;
                 second.Start();
 
-                Assert.Contains("Impossibile creare un'istanza del server COMMAND: socket già in uso.", closeMessageBox());
-                Assert.Contains("Impossibile creare un'istanza del server MONITOR: socket già in uso.", closeMessageBox());
+                // Uno alla volta, in un ordine qualsiasi
+                string messages = closeMessageBox() + closeMessageBox();
+                Assert.Contains("Impossibile creare un'istanza del server COMMAND: socket già in uso.", messages);
+                Assert.Contains("Impossibile creare un'istanza del server MONITOR: socket già in uso.", messages);
             }
         }
 
