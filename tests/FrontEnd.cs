@@ -80,12 +80,15 @@ namespace Nit.OpenConnector3.Tests
                 "<root><param name='webServerPort'>{0}</param><param name='commandPort'>{1}</param><param name='monitorPort'>{2}</param>"
                 + "<param name='serverPortPollFrequency'>30</param><param name='serverPortSleepTimeOnIdle'>1</param></root>",
                 webServerPort, this.CommandPort, this.MonitorPort));
-            this.Process = StartMono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenConnector3.exe"), string.Format("\"{0}\"", this.SettingsPath));
+            this.Process = StartMono("OpenConnector3.exe", string.Format("\"{0}\"", this.SettingsPath));
         }
 
+        /// <summary>
+        /// Avvia con mono un eseguibile copiato accanto ai test.
+        /// </summary>
         public static Process StartMono(string exe, string arguments)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", exe, arguments));
+            ProcessStartInfo psi = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), arguments));
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             return Process.Start(psi);
@@ -132,7 +135,7 @@ namespace Nit.OpenConnector3.Tests
 
         public RunningGateway()
         {
-            this.process = RunningProgram.StartMono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Gateway.exe"), this.Port + " 12345");
+            this.process = RunningProgram.StartMono("Gateway.exe", this.Port + " 12345");
             this.process.StandardOutput.ReadLine();     // "Gateway in ascolto su ..."
         }
 
