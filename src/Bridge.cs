@@ -52,6 +52,7 @@ namespace Nit.OpenConnector3
         byte[] readBuffer = new byte[1024];
         AsyncCallback readCallBack = null;
         string rxBuffer = string.Empty;
+        Decoder rxDecoder = Encoding.UTF8.GetDecoder();     // tiene un carattere diviso tra due letture
         Regex regexRxBuffer = new Regex(
             "(?<Message>(<root.*?>.*?</root>)|(<root.*?/>))",
             RegexOptions.Compiled |
@@ -300,6 +301,10 @@ namespace Nit.OpenConnector3
                     try
                     {
                         sck = sckListner.Accept();
+                        if (ns != null)
+                        {
+                            ns.Close();     // un nuovo front end prende il posto del precedente
+                        }
                         ns = new NetworkStream(sck, FileAccess.ReadWrite, true);
                         this.setupListeningChannel();
                     }
@@ -369,8 +374,16 @@ namespace Nit.OpenConnector3
                     string request;
                     lock (syncParse)
                     {
-                        request = Encoding.UTF8.GetString(ba, 0, bytesRead).Replace("\0", string.Empty);
-                        if (!string.IsNullOrEmpty(request) && this.parse(request) == "QUIT")
+                        char[] chars = new char[rxDecoder.GetCharCount(ba, 0, bytesRead)];
+                        rxDecoder.GetChars(ba, 0, bytesRead, chars, 0);
+                        request = new string(chars).Replace("\0", string.Empty);
+                        string opt = string.IsNullOrEmpty(request) ? string.Empty : this.parse(request);
+                        // Una lettura può portare più comandi: interpreta anche quelli rimasti nel buffer
+                        while (opt != string.Empty && opt != "QUIT")
+                        {
+                            opt = this.parse(string.Empty);
+                        }
+                        if (opt == "QUIT")
                         {
                             this.Close();
                         }
@@ -743,10 +756,17 @@ namespace Nit.OpenConnector3
                     saveFileDialog1.Filter = "TXT files (*.txt)|*.txt|All files (*.*)|*.*";
                     saveFileDialog1.FilterIndex = 1;
                     saveFileDialog1.FileName = string.Empty;
-                    if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+                    // La finestra di dialogo vuole un thread STA: la lettura dal socket arriva su un thread del pool.
+                    Thread dialogThread = new Thread(delegate()
                     {
-                        fileName = saveFileDialog1.FileName;
-                    }
+                        if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+                        {
+                            fileName = saveFileDialog1.FileName;
+                        }
+                    });
+                    dialogThread.SetApartmentState(ApartmentState.STA);
+                    dialogThread.Start();
+                    dialogThread.Join();
                 }
 
                 if (string.IsNullOrEmpty(fileName))
@@ -945,10 +965,17 @@ namespace Nit.OpenConnector3
                     saveFileDialog1.Filter = "CSV files (*.csv)|*.csv|All files (*.*)|*.*";
                     saveFileDialog1.FilterIndex = 1;
                     saveFileDialog1.FileName = string.Empty;
-                    if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+                    // La finestra di dialogo vuole un thread STA: la lettura dal socket arriva su un thread del pool.
+                    Thread dialogThread = new Thread(delegate()
                     {
-                        fileName = saveFileDialog1.FileName;
-                    }
+                        if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+                        {
+                            fileName = saveFileDialog1.FileName;
+                        }
+                    });
+                    dialogThread.SetApartmentState(ApartmentState.STA);
+                    dialogThread.Start();
+                    dialogThread.Join();
                 }
 
                 if (string.IsNullOrEmpty(fileName))
@@ -1240,6 +1267,7 @@ namespace Nit.OpenConnector3
                 }
                 catch (Exception ex)
                 {
+                    writeResponseString(string.Format("<root op='{0}' sk='{1}' status='KO'>{2}</root>", opt, channelName, ex.Message));
                     opt = ex.Message;
                 }
             }
@@ -1321,7 +1349,7 @@ namespace Nit.OpenConnector3
             string strHostName = System.Net.Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
             string IP = ipEntry.AddressList[0].ToString();
-            returnRes = IP != IPAddress.Parse("127.0.0.1").ToString();
+            returnRes = IP != IPAddress.Parse("127.0.0.1").ToString() && IP != IPAddress.IPv6Loopback.ToString();
             return returnRes;
         }
         #endregion
@@ -1367,7 +1395,7 @@ namespace Nit.OpenConnector3
                 this.listenerIsActive = false;
 
                 // Abort webServer connection listener thread
-                if (this.listenerThread != null)
+                if (this.listenerThread != null && this.listenerThread != Thread.CurrentThread)
                 {
                     try
                     {   // prova a fermarlo
@@ -1375,7 +1403,7 @@ namespace Nit.OpenConnector3
                     }
                     catch { }
                 }
-                if (this.listenerThread != null)
+                if (this.listenerThread != null && this.listenerThread != Thread.CurrentThread)
                 {
                     try  // abortalo
                     {

@@ -46,13 +46,18 @@ namespace Nit.OpenConnector3.Tests
         }
 
         [Fact]
-        public void Command_InTwoPieces_IsAnsweredWhenWhole()
+        public void Command_InTwoPiecesOrTwoInOneRead_IsEachAnsweredWhenWhole()
         {
             using (FrontEnd command = this.program.Connect(this.program.CommandPort))
             {
                 command.Write("<root ");
                 Thread.Sleep(500);
                 Assert.Equal("<root op='WELCOME' sk='COMMAND' status='OK' />", command.Send("op='WELCOME'/>"));
+
+                // Due comandi nella stessa lettura: una risposta per ciascuno
+                command.Write("<root op='WELCOME'/><root op='WELCOME'/>");
+                Assert.Equal("<root op='WELCOME' sk='COMMAND' status='OK' />", command.Read());
+                Assert.Equal("<root op='WELCOME' sk='COMMAND' status='OK' />", command.Read());
             }
         }
 

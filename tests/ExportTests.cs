@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Nit.OpenConnector3.Tests
@@ -44,6 +45,21 @@ namespace Nit.OpenConnector3.Tests
             Assert.Contains("Private Steigleitung\n\n\n\tRaum 1\n\t\tH4672, Attuatore, Luce\n\t\tA: 1, PL: 5\n", report);
             Assert.Contains("Lokaler Bus: Ebene 4, Adresse 2\n\n\tRaum 3\n\t\tGerät 3\n\t\t\tH4671, Attuatore, Tapparella\n\t\t\tA1: 3\n", report);
             Assert.Contains("Befehle\n\tGerät 4\n\t\tL/H4652/2, Comando, Pulsante\n\t\tA: 1\n", report);
+        }
+
+        [Fact]
+        public void ExportCsv_InPiecesThatSplitAnAccentedLetter_KeepsTheLetter()
+        {
+            byte[] request = Encoding.UTF8.GetBytes(string.Format(EXPORT, "EXPORTCSV", this.path, "English", PROJECT.Replace("'Casa'", "'Città'")));
+            int split = Array.IndexOf(request, (byte)0xC3) + 1;     // tra i due byte della 'à'
+            using (FrontEnd command = this.program.Connect(this.program.CommandPort))
+            {
+                command.Write(request, 0, split);
+                Thread.Sleep(500);
+                command.Write(request, split, request.Length - split);
+                Assert.Equal("<root op='EXPORTCSV' sk='COMMAND' status='OK'></root>", command.Read());
+            }
+            Assert.StartsWith("Città\t", File.ReadAllLines(this.path, Encoding.Unicode)[1]);
         }
 
         [Fact]

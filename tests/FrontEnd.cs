@@ -29,7 +29,12 @@ namespace Nit.OpenConnector3.Tests
         public void Write(string data)
         {
             byte[] buff = Encoding.UTF8.GetBytes(data);
-            this.ns.Write(buff, 0, buff.Length);
+            this.Write(buff, 0, buff.Length);
+        }
+
+        public void Write(byte[] buff, int offset, int count)
+        {
+            this.ns.Write(buff, offset, count);
         }
 
         public string Read()
