@@ -377,7 +377,7 @@ namespace Nit.OpenConnector3
                         char[] chars = new char[rxDecoder.GetCharCount(ba, 0, bytesRead)];
                         rxDecoder.GetChars(ba, 0, bytesRead, chars, 0);
                         request = new string(chars).Replace("\0", string.Empty);
-                        string opt = string.IsNullOrEmpty(request) ? string.Empty : this.parse(request);
+                        string opt = this.parse(request);
                         // Una lettura può portare più comandi: interpreta anche quelli rimasti nel buffer
                         while (opt != string.Empty && opt != "QUIT")
                         {
