@@ -29,11 +29,11 @@ namespace Nit.OpenConnector3
         // con la rete wireless...aumento il polling frequency da 5 a 30 sec.
         int serverPortPollFrequency = 30;    // secondi - Server port polling frequency 
         int serverPortSleepTimeOnIdle = 1;   // secondi - Server port sleep time on idle
-        object syncLoginObject = (object)(new Object());
-        object syncBridgeActive = (object)(new Object());
-        object syncListenerActive = (object)(new Object());
-        object syncParse = (object)(new Object());
-        static object syncMessageBox = (object)(new Object());
+        object syncLoginObject = new object();
+        object syncBridgeActive = new object();
+        object syncListenerActive = new object();
+        object syncParse = new object();
+        static object syncMessageBox = new object();
 
         CloseServerEventHandler closeServer;
         int webServerPort = 0;
