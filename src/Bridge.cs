@@ -1349,7 +1349,7 @@ namespace Nit.OpenConnector3
             string strHostName = System.Net.Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
             string IP = ipEntry.AddressList[0].ToString();
-            returnRes = IP != IPAddress.Parse("127.0.0.1").ToString() && IP != IPAddress.IPv6Loopback.ToString();
+            returnRes = IP != IPAddress.Loopback.ToString() && IP != IPAddress.IPv6Loopback.ToString();
             return returnRes;
         }
         #endregion
