@@ -359,7 +359,6 @@ namespace Nit.OpenConnector3
             try
             {
                 int bytesRead = ns.EndRead(ar);
-                byte[] ba;
 
                 if (bytesRead == 0)
                 {
@@ -368,14 +367,11 @@ namespace Nit.OpenConnector3
                 }
                 else
                 {
-                    ba = new byte[bytesRead];
-                    Buffer.BlockCopy(readBuffer, 0, ba, 0, bytesRead);
-
                     string request;
                     lock (syncParse)
                     {
-                        char[] chars = new char[rxDecoder.GetCharCount(ba, 0, bytesRead)];
-                        rxDecoder.GetChars(ba, 0, bytesRead, chars, 0);
+                        char[] chars = new char[rxDecoder.GetCharCount(readBuffer, 0, bytesRead)];
+                        rxDecoder.GetChars(readBuffer, 0, bytesRead, chars, 0);
                         request = new string(chars).Replace("\0", string.Empty);
                         string opt = this.parse(request);
                         // Una lettura può portare più comandi: interpreta anche quelli rimasti nel buffer
